@@ -103,6 +103,8 @@ namespace TalleNo.FrontPlugin.Tests
         public void MergesActiveDeliveriesOnceAndFlagsDeliveryOrderTypes()
         {
             _state.Orders.Single(o => o.Number == 103).OrderType = new OrderType { OrderServiceType = OrderServiceTypes.DeliveryPickUp };
+            _state.Orders.Add(new Order { Id = _state.Deliveries[0].Id, Number = 104 });
+            _state.Deliveries.Add(new DeliveryOrder { Id = Guid.NewGuid(), Number = 98, DeliveryStatus = DeliveryStatus.Cancelled });
 
             var tables = Tables(Snapshot()!);
 
@@ -112,7 +114,7 @@ namespace TalleNo.FrontPlugin.Tests
             Assert.Equal("ул. Ленина, д. 5, корп. 2, кв. 12", delivery["deliveryAddress"]);
             Assert.Equal("2026-12-15T13:30:00.0000000", delivery["expectedDeliveryTime"]);
             Assert.Equal("Сергей", delivery["courierName"]);
-            Assert.DoesNotContain(tables, t => (int)t["orderNumber"] == 99);
+            Assert.DoesNotContain(tables, t => (int)t["orderNumber"] < 100);
 
             var pickUp = tables.Single(t => (int)t["orderNumber"] == 103);
             Assert.True((bool)pickUp["isDelivery"]);

@@ -46,8 +46,15 @@ namespace IngestServer
                 try { context = _listener.GetContext(); }
                 catch (Exception) when (!_listener.IsListening) { return; }
 
-                context.Response.StatusCode = Handle(context.Request);
-                context.Response.Close();
+                try
+                {
+                    context.Response.StatusCode = Handle(context.Request);
+                    context.Response.Close();
+                }
+                catch (ObjectDisposedException)
+                {
+                    // Mono has already answered a POST without Content-Length with 411.
+                }
             }
         }
 

@@ -15,8 +15,8 @@ using Resto.Front.Api.Data.View;
 namespace Resto.Front.Api.InMemory
 {
     /// <summary>
-    /// The host's data as a JSON state file holds it. Deliveries are orders too: GetOrders returns
-    /// them beside the plain orders.
+    /// The host's data as a JSON state file holds it. Deliveries are kept apart from the plain
+    /// orders: GetOrders returns the orders, GetDeliveryOrders the deliveries.
     /// </summary>
     public sealed class HostState
     {
@@ -47,7 +47,7 @@ namespace Resto.Front.Api.InMemory
         public IRestaurant GetHostRestaurant() => _state.Restaurant;
 
         public IReadOnlyList<IOrder> GetOrders(bool includeDeleted, bool includeClosed)
-            => _state.Orders.Concat(_state.Deliveries)
+            => _state.Orders
                 .Where(o => (includeDeleted || o.Status != OrderStatus.Deleted) && (includeClosed || o.Status != OrderStatus.Closed))
                 .ToList<IOrder>();
 

@@ -66,7 +66,7 @@ namespace Resto.Front.Api.InMemory
 
         public IRestaurantSection? TryGetRestaurantSectionById(Guid id) => _state.Sections.FirstOrDefault(s => s.Id == id);
 
-        public ITable? TryGetTableById(Guid id) => _state.Sections.SelectMany(s => s.Tables).FirstOrDefault(t => t.Id == id);
+        public ITable? TryGetTableById(Guid id) => GetTables(true).FirstOrDefault(t => t.Id == id);
 
         public ISectionSchema? TryGetSectionSchemaByRestaurantSection(IRestaurantSection section)
             => _state.Sections.FirstOrDefault(s => s.Id == section.Id)?.Schema;

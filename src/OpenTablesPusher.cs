@@ -175,7 +175,7 @@ namespace TalleNo.FrontPlugin
                             }
 
                             PluginContext.Log.Info(
-                                $"TalleNo ingest OK uid={snapshot.LicenseUid} tables={snapshot.Tables.Count} halls={halls.Count} withHall={snapshot.Tables.Count(t => !string.IsNullOrWhiteSpace(t.HallName))} deliveries={snapshot.Tables.Count(t => t.IsDelivery)}");
+                                $"TalleNo ingest OK uid={snapshot.LicenseUid} tables={snapshot.Tables?.Count ?? 0} halls={halls.Count} withHall={snapshot.Tables?.Count(t => !string.IsNullOrWhiteSpace(t.HallName)) ?? 0} deliveries={snapshot.Tables?.Count(t => t.IsDelivery) ?? 0}");
                         }
                     }
                 }

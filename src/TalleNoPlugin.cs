@@ -127,7 +127,7 @@ namespace TalleNo.FrontPlugin
             // Доставки — отдельный объект (IDeliveryOrder).
             // Тянем их отдельно и объединяем с обычными заказами.
             var deliveryOrders = PluginContext.Operations.GetOrders(false, false)
-                .Where(o => o.Status == OrderStatus.New)
+                .Where(o => o.Status != OrderStatus.Closed && o.Status != OrderStatus.Deleted)
                 .ToList();
 
             var deliveriesById = new Dictionary<Guid, IDeliveryOrder>();

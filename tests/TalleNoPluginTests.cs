@@ -58,6 +58,8 @@ namespace TalleNo.FrontPlugin.Tests
         [Fact]
         public void SendsOpenOrdersSortedByHallTableAndNumber()
         {
+            // A printed bill leaves the order open.
+            _state.Orders.Single(o => o.Number == 103).Status = OrderStatus.Bill;
             var tables = Tables(Snapshot()!);
 
             Assert.Equal(new[] { 104, 103, 101, 102 }, tables.Select(t => (int)t["orderNumber"]));

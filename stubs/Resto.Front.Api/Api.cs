@@ -145,6 +145,7 @@ namespace Resto.Front.Api.Data.Orders
     public enum OrderStatus
     {
         New,
+        Bill,
         Closed,
         Deleted
     }

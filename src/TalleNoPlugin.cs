@@ -126,7 +126,7 @@ namespace TalleNo.FrontPlugin
         {
             // Доставки — отдельный объект (IDeliveryOrder).
             // Тянем их отдельно и объединяем с обычными заказами.
-            var deliveryOrders = PluginContext.Operations.GetOrders(false, false)
+            var openOrders = PluginContext.Operations.GetOrders(false, false)
                 .Where(o => o.Status != OrderStatus.Closed && o.Status != OrderStatus.Deleted)
                 .ToList();
 
@@ -138,7 +138,7 @@ namespace TalleNo.FrontPlugin
             }
 
             // Заказы из GetOrders, которые сами реализуют IDeliveryOrder, тоже считаем доставками.
-            foreach (var order in deliveryOrders)
+            foreach (var order in openOrders)
             {
                 // Objects from GetDeliveryOrders take priority; a cast order is added only for an
                 // Id not already present.
@@ -151,8 +151,8 @@ namespace TalleNo.FrontPlugin
             // Each order Id ends up in the list exactly once. A plain order whose Id is also known
             // as a delivery is dropped here and replaced by the IDeliveryOrder object, so the
             // delivery fields below can be read.
-            deliveryOrders = deliveryOrders.Where(o => !deliveriesById.ContainsKey(o.Id)).ToList();
-            deliveryOrders.AddRange(deliveriesById.Values);
+            openOrders = openOrders.Where(o => !deliveriesById.ContainsKey(o.Id)).ToList();
+            openOrders.AddRange(deliveriesById.Values);
 
             var hallByTableId = BuildHallByTableId();
             var hallByTableNumber = BuildHallByTableNumber(hallByTableId);
@@ -160,7 +160,7 @@ namespace TalleNo.FrontPlugin
 
             var tables = new List<OpenTablePayload>();
 
-            foreach (var order in deliveryOrders)
+            foreach (var order in openOrders)
             {
                 deliveriesById.TryGetValue(order.Id, out var delivery);
 

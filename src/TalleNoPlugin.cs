@@ -75,7 +75,6 @@ namespace TalleNo.FrontPlugin
             if (string.IsNullOrWhiteSpace(settings.ApiBaseUrl))
                 return;
 
-            string? licenseUid = null;
             IRestaurant? restaurant = null;
 
             try
@@ -87,7 +86,7 @@ namespace TalleNo.FrontPlugin
                 PluginContext.Log.Warn("TalleNo: GetHostRestaurant failed: " + ex.Message);
             }
 
-            licenseUid = restaurant?.IikoUid;
+            string? licenseUid = restaurant?.IikoUid;
 
             // Резервный вариант — CRM-номер, если IikoUid пуст.
             if (string.IsNullOrWhiteSpace(licenseUid) && restaurant is not null)
